@@ -1,0 +1,82 @@
+/*
+ * Renders one poster as a PDF. One joined query reads the poster's text fields and its log's date.
+ * The poster's image files are then added in their stored order, and line breaks in the
+ * description become HTML breaks. The result is exported through Relatorio. Returns null for id 0
+ * or for a poster that is not found.
+ */
+using InovarDal.Alunos;
+using InovarServices;
+using InovarMais.Core.Shared;
+using ServiceStack.OrmLite;
+using Relatorios.Alunos.EB225;
+using System;
+using System.Linq;
+using InovarDal;
+
+namespace galnevex.Services.RegistoDiario.Services
+{
+    public class RegistoDiarioReportsService
+    {
+
+        public static byte[] GenerateEB225( int idCartaz)
+        {
+            if (idCartaz == 0)
+            {
+                return null;
+            }
+
+            using (var dbConnection = AlunosDataConnection.DBFactory.OpenDbConnection())
+            {
+                string sql = @"
+                    SELECT RegistoDiarioCartaz.Titulo, RegistoDiarioCartaz.Descricao, 
+                           RegistoDiarioCartaz.LinkTexto, RegistoDiarioCartaz.LinkUrl,
+                           RegistoDiario.Data
+                    FROM RegistoDiarioCartaz
+                    INNER JOIN RegistoDiario ON RegistoDiarioCartaz.IdRegistoDiario = RegistoDiario.Id
+                    WHERE RegistoDiarioCartaz.Id = @IdCartaz
+                ";
+                // The anonymous object's idCartaz property binds @IdCartaz, and FirstOrDefault
+                // yields null when no row matches.
+                var pedidoAnexoEB225 = dbConnection.SqlList<Relatorio.Dados>(sql, new { idCartaz }).FirstOrDefault();
+
+                if (pedidoAnexoEB225 == null)
+                {
+                    return null;
+                }
+
+                int tipoImagem = 1;
+
+                // Only files whose Tipo equals tipoImagem are taken, sorted by Ordem, so the
+                // images appear in the report in stored order.
+                var sqlExpression =
+                    dbConnection.CreateExpression<InovarDal.AlunosOrmModel.RegistoDiarioCartazFicheiros>().Select(x => x.IdFicheiro)
+                    .Where(x => x.IdCartaz == idCartaz && x.Tipo == tipoImagem).OrderBy(x => x.Ordem);
+
+                    var idsFicheirosImagens = dbConnection.SqlList<int>(sqlExpression.ToSelectStatement());
+
+                if (idsFicheirosImagens != null && idsFicheirosImagens.Any())
+                
+                foreach (var idFicheiro in idsFicheirosImagens)
+                {
+                    // A null file result is skipped; otherwise its bytes are appended to Images.
+                    var resultFicheiro = Repositories.RegistoDiarioRepository.GetFileById(idFicheiro);
+
+                    if (resultFicheiro != null)
+                    {
+                        pedidoAnexoEB225.Images.Add(resultFicheiro.Value);
+                    }
+                }
+
+                if (!string.IsNullOrEmpty(pedidoAnexoEB225.Descricao))
+                {
+                    // "\r\n" is replaced before "\n", so no stray "\r" is left: "a\r\nb\nc"
+                    // becomes "a<br>b<br>c".
+                    pedidoAnexoEB225.Descricao = pedidoAnexoEB225.Descricao.Replace(Environment.NewLine, "<br>").Replace("\n", "<br>");
+                }
+
+                 return new Relatorio(pedidoAnexoEB225).Export(DownloadContentType.PDF);
+            }
+        }
+
+    }
+}
