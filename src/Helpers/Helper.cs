@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using InovarDal.EB;
 using InovarServices.EnsinoBasico;
 
 namespace galnevex.Services.RegistoDiario.Helpers

@@ -1,4 +1,3 @@
-using InovarDal.Data.Files;
 using System.Collections.Generic;
 
 namespace galnevex.Services.RegistoDiario.Models

@@ -17,7 +17,7 @@ using System.Data;
 
 namespace galnevex.Services.RegistoDiario.Repositories
 {
-    public class RegistoDiarioRepository
+    public partial class RegistoDiarioRepository
     {
         #region RegistoDiarioConfiguracao
 
@@ -264,7 +264,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
         /// With idMatricula null every student's ratings for the record are returned; with a value
         /// only that enrolment's.
         /// </summary>
-        public static List<InovarDal.AlunosOrmModel.RegistoDiarioAvaliacao> GetAvaliacoesAlunos(int idRegistoDiario, int? idMatricula)
+        public static List<InovarDal.AlunosOrmModel.RegistoDiarioAvaliacao> GetAvaliacoesAlunos(int idRegistoDiario, int? idMatricula = null)
         {
             using (var db = AlunosDataConnection.DBFactory.OpenDbConnection())
             {

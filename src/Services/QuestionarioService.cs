@@ -12,7 +12,6 @@ using galnevex.Services.RegistoDiario.Models;
 using galnevex.Services.RegistoDiario.Repositories;
 using galnevex.Services.Responses;
 using InovarDal.AlunosOrmModel;
-using InovarDal.Query;
 using InovarDal.Utils;
 using InovarServices;
 using InovarServices.EnsinoBasico;
@@ -22,7 +21,7 @@ using System.Linq;
 
 namespace galnevex.Services.RegistoDiario.Services
 {
-    public class QuestionarioService
+    public partial class QuestionarioService
     {
         /// <summary>
         /// Prefix of every persistence key built by BuildKey, so changing it leaves models stored

@@ -19,7 +19,7 @@ using InovarServices.DALDTOs;
 
 namespace galnevex.Services.RegistoDiario.Services
 {
-    public class RegistoDiarioCartazService
+    public partial class RegistoDiarioCartazService
     {
         public static List<CartazSimples> GetCartazes(int idRegistoDiario)
         {

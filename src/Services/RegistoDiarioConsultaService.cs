@@ -9,7 +9,7 @@ using InovarServices.GLOBAL_;
 using InovarMais.Core.Extensions;
 using InovarDal.QuestionariosCommonObjects;
 using InovarDal.AlunosOrmModel;
-using InovarDal.AlunosDataConnection;
+using static InovarDal.AlunosDataConnection;
 using InovarDal.DALENSINOBASICO;
 using galnevex.Services.Responses;
 using galnevex.Services.RegistoDiario.Repositories;
@@ -51,7 +51,7 @@ namespace galnevex.Services.RegistoDiario.Services
                            group by r.Id
                            )";
 
-                var registosDiarios = db.Query<Models.RegistoDiario>(sql, new { idTurma, idMatricula, idAluno, data });
+                var registosDiarios = db.Query<InovarDal.AlunosOrmModel.RegistoDiario>(sql, new { idTurma, idMatricula, idAluno, data });
 
                 return registosDiarios.Select(x => new RegistoDiarioPublicado()
                 {
@@ -66,7 +66,7 @@ namespace galnevex.Services.RegistoDiario.Services
         {
             using (var db = DBFactory.OpenDbConnection())
             {
-                return db.SelectParam<Models.RegistoDiario>(x => x.Publicado && x.IdTurma == idTurma).OrderByDescending(x => x.Data).Select(x => new RegistoDiarioPublicado()
+                return db.SelectParam<InovarDal.AlunosOrmModel.RegistoDiario>(x => x.Publicado && x.IdTurma == idTurma).OrderByDescending(x => x.Data).Select(x => new RegistoDiarioPublicado()
                 {
                     Id = x.Id,
                     Data = DateTime.SpecifyKind(x.Data, DateTimeKind.Utc),

@@ -9,7 +9,6 @@
  */
 using galnevex.Services.Responses;
 using InovarDal;
-using InovarMais.Core.Data.NHibernate;
 using InovarServices;
 using InovarServices.GLOBAL_;
 using InovarServices.GLOBAL_.Mensagens;
@@ -24,7 +23,7 @@ using galnevex.Services.RegistoDiario.Models;
 
 namespace galnevex.Services.RegistoDiario.Services
 {
-    public class RegistoDiarioNotificacoesService
+    public partial class RegistoDiarioNotificacoesService
     {
         /// <summary>
         /// Carries everything TryNotificarEEPublicado needs. IdsAlunoMatricula maps student id to
@@ -32,7 +31,7 @@ namespace galnevex.Services.RegistoDiario.Services
         /// PrefixoIdMensagemAgrupada followed by Id, so "CartazPublicado_" with Id 42 gives
         /// "CartazPublicado_42".
         /// </summary>
-        public class NotificaEEPublicado
+        public partial class NotificaEEPublicado
         {
             public NotificaEEPublicado(int id, int idTurma, int idProfessor, int anoLetivo, string titulo, string mensagem, Dictionary<int, int> idsAlunoMatricula , string prefixoIdMensagemAgrupada)
             {

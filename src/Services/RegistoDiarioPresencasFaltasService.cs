@@ -146,7 +146,7 @@ namespace galnevex.Services.RegistoDiario.Services
             // caller gets the save result, whatever the notification returns.
             if (result != null && !result.IsError)
             {
-                RegistoDiarioNotificacoesService.TryNotificarDTRegistoDiarioReacao(Repositories.RegistoDiarioRepository.GetRegistoDiario(idRegistoDiario), avaliacaoRegistoDiario.IdMatricula,  avaliacaoRegistoDiario.Reacao, avaliacaoRegistoDiario.Txt);
+                RegistoDiarioNotificacoesService.TryNotificarDTRegistoDiarioReacao(Repositories.RegistoDiarioRepository.GetRegistoDiarioById(idRegistoDiario), avaliacaoRegistoDiario.IdMatricula,  avaliacaoRegistoDiario.Reacao, avaliacaoRegistoDiario.Txt);
             }
 
             return result;

@@ -4,7 +4,6 @@
  * description become HTML breaks. The result is exported through Relatorio. Returns null for id 0
  * or for a poster that is not found.
  */
-using InovarDal.Alunos;
 using InovarServices;
 using InovarMais.Core.Shared;
 using ServiceStack.OrmLite;
@@ -15,7 +14,7 @@ using InovarDal;
 
 namespace galnevex.Services.RegistoDiario.Services
 {
-    public class RegistoDiarioReportsService
+    public partial class RegistoDiarioReportsService
     {
 
         public static byte[] GenerateEB225( int idCartaz)

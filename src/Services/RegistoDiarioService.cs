@@ -9,41 +9,26 @@
  * shows only descriptors that appear in stored evaluations.
  */
 using Relatorios.Alunos;
-using Telerik.Reporting.Processing;
 using galnevex.Services.Models;
 using galnevex.Services.RegistoDiario.Helpers;
 using galnevex.Services.RegistoDiario.Models;
 using galnevex.Services.RegistoDiario.Repositories;
-using galnevex.Services.RegistoDiario.Utils;
 using galnevex.Services.Responses;
-using InovarDal.AlunosDAL;
 using InovarDal.AlunosOrmModel;
-using InovarDal.Connection;
-using InovarDal.DAL.EnsinoBasico;
-using InovarDal.DALAdmin;
-using InovarDal.DALDTOs;
 using InovarDal.DALENSINOBASICO;
-using InovarDal.DALEnsinoSuperior;
 using InovarDal.QuestionariosCommonObjects;
 using InovarMais.Core.Extensions;
 using InovarMais.Core.Shared;
 using InovarServices;
 using InovarServices.API.Alunos;
-using InovarServices.Common;
-using InovarServices.DALAdmin;
 using InovarServices.DALDTOs;
-using InovarServices.DTO;
-using InovarServices.EnsinoBasico;
-using InovarServices.EnsinoSuperior;
-using InovarServices.Eventos;
 using InovarServices.GLOBAL_;
-using InovarServices.Questionarios;
-using InovarServices.Utils;
 using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Dynamic;
 using System.Linq;
+using ManageExcel;
 
 namespace galnevex.Services.RegistoDiario.Services
 {
@@ -51,7 +36,7 @@ namespace galnevex.Services.RegistoDiario.Services
     /// Has no fields: every method reads fresh data from the repositories and services on each
     /// call.
     /// </summary>
-    public class RegistoDiarioService
+    public partial class RegistoDiarioService
     {
         public static List<RegistoDiarioTurmaModel> GetRegistosDiariosDaTurma(int idTurma)
         {
