@@ -7,6 +7,7 @@
  * unpublished to published, or a reaction is saved, a notification service is called only after
  * the data has been stored. Every audit value passed to the saves comes from GetUser.
  */
+using Dapper;
 using InovarDal;
 using InovarDal.AlunosOrmModel;
 using ServiceStack.OrmLite;
@@ -367,6 +368,49 @@ namespace galnevex.Services.RegistoDiario.Repositories
             }
 
             return Responses.Result<int>.FromOk(messageFinal, registoDiarioDb.Id);
+        }
+
+        /// <summary>
+        /// Stores a student's marks of the day for the record's class and date, replacing earlier
+        /// ones, and the reaction and text on the student's rows of the record, adding a row when
+        /// there is none, in one transaction.
+        /// </summary>
+        public static Responses.Result SaveAvaliacaoAluno(InovarServices.DALDTOs.AvaliacaoRegistoDiario avaliacao, InovarDal.AlunosOrmModel.RegistoDiario registoDiario, int idProfessor)
+        {
+            using (var db = AlunosDataConnection.DBFactory.OpenDbConnection())
+            {
+                using (var trans = db.BeginTransaction())
+                {
+                    try
+                    {
+                        var dia = new { avaliacao.IdAluno, idProfessor, registoDiario.IdTurma, registoDiario.Data, avaliacao.AtividadeParticipativa, avaliacao.Classificacao, avaliacao.Comportamento, avaliacao.Pontualidade, avaliacao.TrabalhoCasa, avaliacao.TrabalhoGrupo };
+                        db.Execute("DELETE FROM AvaliacaoDiaria WHERE IdAluno = @IdAluno AND IdProfessor = @idProfessor AND IdTurma = @IdTurma AND date(Data) = date(@Data)", dia);
+                        db.Execute(@"INSERT INTO AvaliacaoDiaria (IdAluno, IdProfessor, IdTurma, Data, AtividadeParticipativa, Classificacao, Comportamento, Pontualidade, TrabalhoCasa, TrabalhoGrupo)
+                                     VALUES (@IdAluno, @idProfessor, @IdTurma, @Data, @AtividadeParticipativa, @Classificacao, @Comportamento, @Pontualidade, @TrabalhoCasa, @TrabalhoGrupo)", dia);
+
+                        var linhas = db.SelectParam<RegistoDiarioAvaliacao>(x => x.IdRegistoDiario == registoDiario.Id && x.IdMatricula == avaliacao.IdMatricula);
+                        if (!linhas.Any())
+                        {
+                            linhas.Add(new RegistoDiarioAvaliacao { IdAluno = avaliacao.IdAluno, IdMatricula = avaliacao.IdMatricula, IdRegistoDiario = registoDiario.Id });
+                        }
+                        foreach (var linha in linhas)
+                        {
+                            linha.IdTipoEmoji = avaliacao.Reacao;
+                            linha.Texto = avaliacao.Txt;
+                            linha.DataHora = DateTime.Now;
+                        }
+                        db.SaveAll(linhas);
+
+                        trans.Commit();
+                        return Responses.Result.FromOk();
+                    }
+                    catch
+                    {
+                        trans.Rollback();
+                        return Responses.Result.FromError("");
+                    }
+                }
+            }
         }
 
         #endregion

@@ -298,6 +298,21 @@ namespace galnevex.Services.RegistoDiario.Services
             return RegistoDiarioRepository.SaveRegistoDiarioAvaliacoes(registoDiario, user, ip);
         }
 
+        /// <summary>
+        /// Saves a student's marks of the day and their reaction on the record; an unknown record
+        /// is refused.
+        /// </summary>
+        public Result SaveAvaliacaoRegistoDiario(AvaliacaoRegistoDiario avaliacaoRegistoDiario, int idRegistoDiario, int idProfessor)
+        {
+            var registoDiario = RegistoDiarioRepository.GetRegistoDiarioById(idRegistoDiario);
+            if (registoDiario == null)
+            {
+                return Result.FromError("Registo diário inválido");
+            }
+
+            return RegistoDiarioRepository.SaveAvaliacaoAluno(avaliacaoRegistoDiario, registoDiario, idProfessor);
+        }
+
         public static Result DeleteRegistoDiario(int idRegistoDiario)
         {
             // Only zero is rejected here; any other id, negative ones included, goes to the
