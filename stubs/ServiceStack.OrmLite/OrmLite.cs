@@ -1,7 +1,7 @@
 // Stand-in for ServiceStack.OrmLite (old API): only the members this library calls. Lambdas are
 // turned into SQL with parameters (or literals where only a SQL string is handed on) and run by
-// Dapper over Microsoft.Data.Sqlite. SQL Server forms used by the given SQL (ISNULL, TOP(n)) are
-// made to run on SQLite.
+// Dapper over Microsoft.Data.Sqlite. SQL Server forms used by the given SQL (ISNULL, TOP(n), parameter
+// names in any case) are made to run on SQLite.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -39,7 +39,6 @@ namespace ServiceStack.OrmLite
             if (current != null && current.Users > 0) { current.Users++; return current; }
             var inner = new SqliteConnection(ConnectionString);
             inner.Open();
-            inner.CreateFunction("ISNULL", (object a, object b) => a ?? b);
             inner.Execute("PRAGMA busy_timeout = 10000;");
             current = new OrmLiteConnection(inner) { Users = 1 };
             lock (this) { if (!opened) { opened = true; onFirstOpen?.Invoke(current); } }
@@ -229,8 +228,17 @@ namespace ServiceStack.OrmLite
             return e;
         }
 
-        internal static string ToSqlite(string sql)
+        // SQL Server matches parameter names whatever their case; SQLite needs the names as given.
+        internal static string ToSqlite(string sql, object param = null)
         {
+            if (param != null)
+            {
+                var names = param.GetType().GetProperties().Select(p => p.Name).ToList();
+                sql = Regex.Replace(sql, @"@(\w+)", m => "@" + (names.FirstOrDefault(n => string.Equals(n, m.Groups[1].Value, StringComparison.OrdinalIgnoreCase)) ?? m.Groups[1].Value));
+            }
+
+            // ISNULL is an operator keyword in SQLite, so the two-argument form becomes IFNULL.
+            sql = Regex.Replace(sql, @"\bISNULL\s*\(", "IFNULL(", RegexOptions.IgnoreCase);
             var top = Regex.Match(sql, @"\bselect\s+TOP\s*\((\d+)\)", RegexOptions.IgnoreCase);
             if (top.Success)
                 sql = sql.Remove(top.Index, top.Length).Insert(top.Index, "select") + " LIMIT " + top.Groups[1].Value;
@@ -311,9 +319,9 @@ namespace ServiceStack.OrmLite
         public static SqlExpression<T> CreateExpression<T>(this IDbConnection db) => new SqlExpression<T>();
 
         public static List<T> SqlList<T>(this IDbConnection db, string sql, object param = null) =>
-            SqlMapper.Query<T>(db, ToSqlite(sql), param).ToList();
+            SqlMapper.Query<T>(db, ToSqlite(sql, param), param).ToList();
 
         public static IEnumerable<T> Query<T>(this IDbConnection db, string sql, object param = null) =>
-            SqlMapper.Query<T>(db, ToSqlite(sql), param);
+            SqlMapper.Query<T>(db, ToSqlite(sql, param), param);
     }
 }

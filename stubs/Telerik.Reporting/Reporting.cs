@@ -4,7 +4,9 @@
 // as PNG or JPEG images.
 using System.Collections;
 using System.Collections.Generic;
+using System.IO;
 using System.Linq;
+using System.Text;
 using UglyToad.PdfPig.Content;
 using UglyToad.PdfPig.Core;
 using UglyToad.PdfPig.Fonts.Standard14Fonts;
@@ -56,12 +58,16 @@ namespace Telerik.Reporting.Processing
     public class ReportProcessor
     {
         private const double Margem = 50, Largura = 495;
+        private const string DejaVuSans = "/usr/share/fonts/truetype/dejavu/DejaVuSans.ttf";
 
         public RenderingResult RenderReport(string format, ReportSource source, Hashtable deviceInfo)
         {
             var report = ((InstanceReportSource)source).ReportDocument;
             var builder = new PdfDocumentBuilder();
-            var font = builder.AddStandard14Font(Standard14Font.Helvetica);
+            // Debian's DejaVu Sans (fonts-dejavu-core) holds accented letters; without it Helvetica
+            // is used and letters it lacks lose their accents.
+            bool dejaVu = File.Exists(DejaVuSans);
+            var font = dejaVu ? builder.AddTrueTypeFont(File.ReadAllBytes(DejaVuSans)) : builder.AddStandard14Font(Standard14Font.Helvetica);
             var page = builder.AddPage(PageSize.A4);
             double y = 792;
 
@@ -71,6 +77,7 @@ namespace Telerik.Reporting.Processing
                 {
                     var value = text.Value ?? "";
                     if (item is HtmlTextBox) value = value.Replace("<br>", "\n");
+                    if (!dejaVu) value = new string(value.Normalize(NormalizationForm.FormD).Where(c => c < 128).ToArray());
                     foreach (var line in value.Split('\n').SelectMany(l => Wrap(l, (int)(Largura / (text.FontSize * 0.5)))))
                     {
                         if (y < Margem + text.FontSize) { page = builder.AddPage(PageSize.A4); y = 792; }
