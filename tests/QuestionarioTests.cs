@@ -54,5 +54,13 @@ namespace RegistoDiario.Tests
             QuestionarioService.CreateOrEdit(questionario, AnoLetivo, "marta", "::1");
             Assert.True(QuestionarioService.CreateOrEdit(new RegistoDiarioQuestionario { Anos = { 11 } }, AnoLetivo, "marta", "::1").Ok);
         }
+
+        [Fact]
+        public void Anos_oferecidos_dependem_do_pais()
+        {
+            Assert.Empty(QuestionarioService.GetAnos().Value);
+            Executa("UPDATE Escola SET Pais = 'CaboVerde'");
+            Assert.Equal(new[] { "Pré-escolar 4 anos", "Pré-escolar 5 anos" }, QuestionarioService.GetAnos().Value.Select(x => x.Name));
+        }
     }
 }

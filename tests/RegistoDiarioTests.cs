@@ -79,5 +79,15 @@ namespace RegistoDiario.Tests
             Assert.Equal(new[] { "1 / 6", "TR", "1 / 6" }, RegistoDiarioService.GetRegistoDiario(id).Alunos.Select(x => x.GetAvaliacao()));
             Assert.Equal("Pré-escolar 4 anos", RegistoDiarioService.GetConfiguracaoByTurma(Turma).Single().Name);
         }
+
+        [Fact]
+        public void Em_Angola_conta_o_ano_da_matricula_e_nao_o_da_idade()
+        {
+            Questionario(11);
+            Executa("UPDATE Escola SET Pais = 'Angola'; UPDATE Aluno SET DataNascimento = @nascimento", new { nascimento = new System.DateTime(AnoLetivo - 5, 1, 1) });
+            var registo = RegistoDiarioService.GetRegistoDiario(0, Turma);
+            Assert.Equal(3, registo.Alunos.Count);
+            Assert.Equal(0, registo.TotalAlunosSemConfiguracao);
+        }
     }
 }
