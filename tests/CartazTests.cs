@@ -30,6 +30,7 @@ namespace RegistoDiario.Tests
             var lido = RegistoDiarioCartazService.GetCartaz(id);
             Assert.Equal(new[] { "vaca.png", "programa.txt" }, lido.Ficheiros.OrderBy(x => x.Ordem).Select(x => x.Nome));
             Assert.Equal(new[] { "Ana Silva", "Bruno Costa" }, lido.Alunos.Where(x => x.Selected).Select(x => x.Nome));
+            Assert.Equal(2, ((CartazSimples)lido).Alunos.Count(x => x.Selected));
             Assert.Equal(Png, RegistoDiarioCartazService.GetFicheiroById(lido.Ficheiros[0].IdFicheiro).Value);
             Assert.Equal(texto, RegistoDiarioCartazService.GetFicheiroById(lido.Ficheiros[1].IdFicheiro).Value);
             Assert.Equal("Visita a quinta", RegistoDiarioCartazService.GetCartazesDoProfessor(Professor).Single().Titulo);

@@ -39,7 +39,7 @@ namespace galnevex.Services.RegistoDiario.Models
 
         public List<Anexo> Ficheiros { get; set; }
 
-        public new List<CartazAluno> Alunos { get; set; }
+        public new List<CartazAluno> Alunos { get => base.Alunos; set => base.Alunos = value; }
 
         public Cartaz()
         {
