@@ -1,5 +1,7 @@
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using galnevex.Services.RegistoDiario.Models;
 using galnevex.Services.RegistoDiario.Services;
 using NPOI.XSSF.UserModel;
 using Xunit;
@@ -88,6 +90,20 @@ namespace RegistoDiario.Tests
             var registo = RegistoDiarioService.GetRegistoDiario(0, Turma);
             Assert.Equal(3, registo.Alunos.Count);
             Assert.Equal(0, registo.TotalAlunosSemConfiguracao);
+
+            Executa("UPDATE Matricula SET Fk_Ano = 12 WHERE PK_Matricula = 13");
+            registo = RegistoDiarioService.GetRegistoDiario(0, Turma);
+            Assert.Equal(new[] { "Ana Silva", "Carla Dias" }, registo.Alunos.Select(x => x.Nome));
+            Assert.Equal(1, registo.TotalAlunosSemConfiguracao);
+        }
+
+        [Fact]
+        public void Descritores_obrigatorios_por_preencher_sao_os_que_faltam()
+        {
+            var descritores = new[] { "d1", "d2", "d3" }.Select(x => new RegistoDiarioDescritorModel { Id = x, RespostaObrigatoria = x != "d3" }).ToList();
+            var aluno = new AlunoAvaliacaoModel();
+            aluno.Avaliacoes.Add(new RegistoDiarioAvaliacaoModel { IdDescritor = "d1", Descritor = "Almoço", Avaliacao = "Comeu bem" });
+            Assert.Equal(new[] { "d2" }, RegistoDiarioService.GetDescritoresObrigatoriosPorPreencher(new List<AlunoAvaliacaoModel> { aluno }, descritores));
         }
     }
 }

@@ -256,8 +256,8 @@ namespace galnevex.Services.RegistoDiario.Services
             foreach (var aluno in alunos)
             {
                 if (aluno.Avaliacoes == null || !aluno.Avaliacoes.Any()) continue;
-                var descritoresAvaliacaoPorApreencher = aluno.Avaliacoes.Select(avaliacao => avaliacao.Descritor)
-                                                                        .Where(idDescritor => idsDescritoresObrigatorios.Contains(idDescritor));
+                var descritoresAvaliacaoPorApreencher = idsDescritoresObrigatorios
+                                                                        .Where(idDescritor => !aluno.Avaliacoes.Any(avaliacao => avaliacao.IdDescritor == idDescritor && !string.IsNullOrWhiteSpace(avaliacao.Avaliacao)));
 
                 if (descritoresAvaliacaoPorApreencher != null && descritoresAvaliacaoPorApreencher.Any())
                 {

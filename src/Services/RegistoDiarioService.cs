@@ -126,10 +126,9 @@ namespace galnevex.Services.RegistoDiario.Services
 
             foreach (var aluno in alunos)
             {
-                // Outside Angola, students whose age-derived year has no configuration are counted
-                // and left out of the grid. In Angola there is no such check, so each student's
-                // FK_Ano must have a configuration for the indexer below to succeed.
-                if (!isAngola && !configMap.ContainsKey(aluno.IdAnoAlunoPelaIdade))
+                // Students whose year (age-derived, or the enrolment's FK_Ano in Angola) has no
+                // configuration are counted and left out of the grid.
+                if (!configMap.ContainsKey(!isAngola ? aluno.IdAnoAlunoPelaIdade : aluno.FK_Ano))
                 {
                     totalAlunosSemConfiguracao++;
                     continue;
@@ -349,9 +348,9 @@ namespace galnevex.Services.RegistoDiario.Services
         }
 
         /// <summary>
-        /// Returns the distinct Descritor values of students' evaluations that equal the Id of a
-        /// descriptor marked RespostaObrigatoria. Empty or null students or descriptors, or no
-        /// mandatory descriptors, give an empty list.
+        /// Returns the distinct ids of the descriptors marked RespostaObrigatoria that a student
+        /// with evaluations has left without a (non-blank) evaluation. Empty or null students or
+        /// descriptors, or no mandatory descriptors, give an empty list.
         /// </summary>
         public static List<string> GetDescritoresObrigatoriosPorPreencher(List<AlunoAvaliacaoModel> alunos, List<RegistoDiarioDescritorModel> descritores)
         {
@@ -382,12 +381,11 @@ namespace galnevex.Services.RegistoDiario.Services
                     continue;
                 }
 
-                // Compares each evaluation's Descritor text with the mandatory descriptor ids. For
-                // example, with mandatory ids {"d1","d2"}, one student with evaluations "d1" and
-                // "x" and another with "d1", the result is ["d1"].
-                var descritoresObrigatorios = aluno.Avaliacoes
-                                                   .Select(avaliacao => avaliacao.Descritor)
-                                                   .Where(idDescritor => idsDescritoresObrigatorios.Contains(idDescritor));
+                // Keeps the mandatory ids that no evaluation of this student answers. For example,
+                // with mandatory ids {"d1","d2"}, one student with evaluations "d1" and "x" and
+                // another with "d1", the result is ["d2"].
+                var descritoresObrigatorios = idsDescritoresObrigatorios
+                                                   .Where(idDescritor => !aluno.Avaliacoes.Any(avaliacao => avaliacao.IdDescritor == idDescritor && !string.IsNullOrWhiteSpace(avaliacao.Avaliacao)));
 
                 if (descritoresObrigatorios == null || !descritoresObrigatorios.Any())
                 {
