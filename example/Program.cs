@@ -79,7 +79,7 @@ Console.WriteLine("EB225 em " + Path.Combine(pasta, "eb225.pdf"));
 Espera("SELECT COUNT(*) FROM MensagemAlunoApp", 5);
 AlunosDataConnection.DBFactory.OpenDbConnection().Using(db => db.Query<(string, string)>("SELECT Email, Titulo FROM MensagemAlunoApp m JOIN MensagemAlunoAppDestinatario d ON d.IdMensagem = m.Id").ToList())
     .ForEach(m => Console.WriteLine($"Mensagem para {m.Item1}: {m.Item2}"));
-Console.WriteLine("Publicados (matrícula 11): " + RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByIdMatricula(11).Count + ", no mês: " + RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByMes(1, hoje.Month, hoje.Year).Count);
+Console.WriteLine("Publicados (matrícula 11): " + RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByIdMatricula(11).Count + ", no mês: " + RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByMes(1, hoje.Month, hoje.Year, 11).Count);
 var consulta = RegistoDiarioConsultaService.Get(idRegisto, 11, 1).Value;
 Console.WriteLine($"Consulta: {string.Join(", ", consulta.Descritores.Select(x => x.Nome + " = " + x.Avaliacao))}; cartaz '{consulta.Cartaz?.Titulo}' com {consulta.Cartaz?.Ficheiros.Count} ficheiros; gráfico '{consulta.Grafico.Titulo}'");
 Console.WriteLine("Reação gravada: " + RegistoDiarioConsultaService.SaveReacao(idRegisto, 11, 1, "Adorou o almoço", "rita", "127.0.0.1").Ok);

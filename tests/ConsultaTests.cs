@@ -25,7 +25,7 @@ namespace RegistoDiario.Tests
             Assert.Equal(4, EsperaPor("SELECT COUNT(*) FROM MensagemAlunoApp", 4));
 
             Assert.Equal(id, RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByIdMatricula(MatriculaAna).Single().Id);
-            var doMes = RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByMes(Turma, Hoje.Month, Hoje.Year).Single();
+            var doMes = RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByMes(Turma, Hoje.Month, Hoje.Year, MatriculaAna).Single();
             Assert.True(doMes.CartazPublicado);
             Assert.Equal(3, doMes.TotalAspetosAvaliados);
 
@@ -41,6 +41,8 @@ namespace RegistoDiario.Tests
             Assert.StartsWith("Para o aluno Ana Silva foi marcada a reação de “Gostei muito” e escrito", aviso);
             Assert.EndsWith("Adorou.", aviso);
             Assert.Equal(1, RegistoDiarioConsultaService.Get(id, MatriculaAna, Ana).Value.IdReacao);
+            RegistoDiarioConsultaService.SaveReacao(id, 11, 2, null, "ivo", "::1");
+            Assert.Equal(1, RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByMes(Turma, Hoje.Month, Hoje.Year, MatriculaAna).Single().IdReacao);
 
             Assert.Equal("Registo diário inválido", RegistoDiarioConsultaService.SaveReacao(999, MatriculaAna, 1, null, "rita", "::1").Message);
             Assert.Equal("Registo diário inválido", RegistoDiarioConsultaService.Get(999, MatriculaAna, Ana).Message);

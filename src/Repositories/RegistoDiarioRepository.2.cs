@@ -172,7 +172,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
                                     avaliacao.IdMatricula = aluno.IdMatricula;
                                     avaliacao.IdRegistoDiario = toSave.Id;
 
-                                    db.Save(avaliacao, user);
+                                    db.Save(avaliacao, GetUser(user, ip));
                                 }
                             }
                         }
@@ -329,7 +329,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
             }
         }
 
-        public static List<RegistoDiarioPublicado> GetRegistosDiariosPublicadosDaTurmaByMes(int idTurma, int mes, int ano)
+        public static List<RegistoDiarioPublicado> GetRegistosDiariosPublicadosDaTurmaByMes(int idTurma, int mes, int ano, int idMatricula)
         {
             var datas = Helper.GetDatasInicioFimDoMes(new DateTime(ano, mes, 1));
             DateTime dataInicio = new DateTime(datas.Item1.Year, datas.Item1.Month, datas.Item1.Day);
@@ -341,7 +341,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
                            ISNULL(Cartazes.CartazPublicado, CAST(0 AS BIT)) CartazPublicado, 
                            ISNULL(Avaliacoes.TotalAspetosAvaliados, 0) as TotalAspetosAvaliados
                     FROM RegistoDiario
-                    LEFT JOIN RegistoDiarioReacao ON RegistoDiario.Id = RegistoDiarioReacao.IdRegistoDiario
+                    LEFT JOIN RegistoDiarioReacao ON RegistoDiario.Id = RegistoDiarioReacao.IdRegistoDiario AND RegistoDiarioReacao.IdMatricula = @idMatricula
                     LEFT JOIN (
                         SELECT IdRegistoDiario, COUNT(DISTINCT Publicado) CartazPublicado
                         FROM RegistoDiarioCartaz c
@@ -362,7 +362,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
                     ORDER BY RegistoDiario.Data DESC
                 ";
 
-                return db.SqlList<RegistoDiarioPublicado>(sql, new { idTurma, dataInicio, dataFim });
+                return db.SqlList<RegistoDiarioPublicado>(sql, new { idTurma, dataInicio, dataFim, idMatricula });
             }
         }
 
@@ -448,6 +448,10 @@ namespace galnevex.Services.RegistoDiario.Repositories
         {
             using (IDbConnection db = DBFactory.OpenDbConnection())
             {
+                var ficheiros = GetFicheirosCartaz(idCartaz);
+                db.Delete<RegistoDiarioCartazAlunos>(x => x.IdCartaz == idCartaz);
+                db.Delete<RegistoDiarioCartazFicheiros>(x => x.IdCartaz == idCartaz);
+                InovarServices.FileManagerService.DeleteFiles(ficheiros.Select(x => x.IdFicheiro).ToList());
                 var sucess = db.Delete<RegistoDiarioCartaz>(x => x.Id == idCartaz);
                 if (sucess <= 0) return Result.FromError("Não foi possível eliminar o cartaz");
                 return Result.FromOk();

@@ -341,7 +341,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
                                 // Uses the saved record's Id, not the incoming one, so ratings of
                                 // a new record point at the row just created.
                                 avaliacaoAluno.IdRegistoDiario = registoDiarioDb.Id;
-                                db.Save(avaliacaoAluno, user);
+                                db.Save(avaliacaoAluno, GetUser(user, ip));
                             }
                         }
 
@@ -642,9 +642,9 @@ namespace galnevex.Services.RegistoDiario.Repositories
 
         /// <summary>
         /// Lists a class's published records whose date falls in the given month, newest first,
-        /// with the reaction, whether any poster is published and how many ratings each has.
+        /// with the enrolment's reaction, whether any poster is published and how many ratings each has.
         /// </summary>
-        public static List<Models.RegistoDiarioPublicado> GetRegistosDiariosPublicadosDaTurmaByMes(int idTurma, int mes, int ano)
+        public static List<Models.RegistoDiarioPublicado> GetRegistosDiariosPublicadosDaTurmaByMes(int idTurma, int mes, int ano, int idMatricula)
         {
             // The helper's two dates are rebuilt so the range starts at midnight of the first day
             // and ends at 23:59:59 of the last, keeping late times on the final day inside the
@@ -655,8 +655,8 @@ namespace galnevex.Services.RegistoDiario.Repositories
 
             using (var db = AlunosDataConnection.DBFactory.OpenDbConnection())
             {
-                // The reaction join yields one row per matching reaction, or one row with a null
-                // IdReacao when there is none. COUNT(DISTINCT Publicado) over published posters
+                // The reaction join yields the enrolment's reaction, or a null IdReacao when there
+                // is none. COUNT(DISTINCT Publicado) over published posters
                 // only can be just 1, and ISNULL turns records without any into 0. Ratings are
                 // counted only where DeletedOn is null.
                 var sql = $@"
@@ -664,7 +664,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
                            ISNULL(Cartazes.CartazPublicado, CAST(0 AS BIT)) CartazPublicado, 
                            ISNULL(Avaliacoes.TotalAspetosAvaliados, 0) as TotalAspetosAvaliados
                     FROM RegistoDiario
-                    LEFT JOIN RegistoDiarioReacao ON RegistoDiario.Id = RegistoDiarioReacao.IdRegistoDiario
+                    LEFT JOIN RegistoDiarioReacao ON RegistoDiario.Id = RegistoDiarioReacao.IdRegistoDiario AND RegistoDiarioReacao.IdMatricula = @idMatricula
                     LEFT JOIN (
                         SELECT IdRegistoDiario, COUNT(DISTINCT Publicado) CartazPublicado
                         FROM RegistoDiarioCartaz c
@@ -684,7 +684,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
                       AND RegistoDiario.Data <= @dataFim
                     ORDER BY RegistoDiario.Data DESC
                 ";
-                return db.SqlList<Models.RegistoDiarioPublicado>(sql, new { idTurma, dataInicio = dataInicioFiltro, dataFim = dataFimFiltro });
+                return db.SqlList<Models.RegistoDiarioPublicado>(sql, new { idTurma, dataInicio = dataInicioFiltro, dataFim = dataFimFiltro, idMatricula });
             }
         }
 
@@ -794,12 +794,17 @@ namespace galnevex.Services.RegistoDiario.Repositories
         }
 
         /// <summary>
-        /// Deletes only the poster row; success means a row with that id was removed.
+        /// Deletes the poster with its tagged students, attached file rows and stored files;
+        /// success means a poster row with that id was removed.
         /// </summary>
         public static Responses.Result DeleteCartaz(int idCartaz)
         {
             using (var db = AlunosDataConnection.DBFactory.OpenDbConnection())
             {
+                var ficheiros = GetFicheirosCartaz(idCartaz);
+                db.Delete<RegistoDiarioCartazAlunos>(x => x.IdCartaz == idCartaz);
+                db.Delete<RegistoDiarioCartazFicheiros>(x => x.IdCartaz == idCartaz);
+                InovarServices.FileManagerService.DeleteFiles(ficheiros.Select(x => x.IdFicheiro).ToList());
                 return db.Delete<RegistoDiarioCartaz>(x => x.Id == idCartaz) > 0 ? Responses.Result.FromOk() : Responses.Result.FromError("Não foi possível eliminar o cartaz");
             }
         }

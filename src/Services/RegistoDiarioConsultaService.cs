@@ -75,9 +75,9 @@ namespace galnevex.Services.RegistoDiario.Services
             }
         }
 
-        public static List<RegistoDiarioPublicado> GetRegistosDiariosPublicadosByMes(int idTurma, int mes, int ano)
+        public static List<RegistoDiarioPublicado> GetRegistosDiariosPublicadosByMes(int idTurma, int mes, int ano, int idMatricula)
         {
-            var registosDiariosPublicados = RegistoDiarioRepository.GetRegistosDiariosPublicadosDaTurmaByMes(idTurma, mes, ano);
+            var registosDiariosPublicados = RegistoDiarioRepository.GetRegistosDiariosPublicadosDaTurmaByMes(idTurma, mes, ano, idMatricula);
             registosDiariosPublicados.ForEach(x => x.Data = DateTime.SpecifyKind(x.Data, DateTimeKind.Utc));
 
             return registosDiariosPublicados;
