@@ -249,7 +249,7 @@ namespace galnevex.Services.RegistoDiario.Services
 
         /// <summary>
         /// Builds one row per grade, linking the questionnaire ID to the grade and school year; any
-        /// exception from the repository becomes an error with an empty message.
+        /// exception from the repository becomes an error with its message.
         /// </summary>
         private static Result<RegistoDiarioQuestionario> SaveConfiguracao(RegistoDiarioQuestionario q, List<int> anos, int anoLetivo, string user, string ip)
         {
@@ -267,9 +267,9 @@ namespace galnevex.Services.RegistoDiario.Services
 
                 return Result<RegistoDiarioQuestionario>.FromOk(q);
             }
-            catch 
+            catch (Exception e)
             {
-                return Result<RegistoDiarioQuestionario>.FromError("");
+                return Result<RegistoDiarioQuestionario>.FromError(e.Message);
             }
         }
 

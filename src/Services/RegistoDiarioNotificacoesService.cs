@@ -5,7 +5,7 @@
  * a NotificaEEPublicado to TryNotificarEEPublicado. That method looks up each enrolment's
  * guardian, builds one message per student who has one, and saves them in a single batch. The
  * reaction path runs on the caller's thread and returns a Result. Exceptions inside the try blocks
- * become an error Result with empty text.
+ * are traced and become an error Result with the exception's text.
  */
 using galnevex.Services.Responses;
 using InovarDal;
@@ -103,7 +103,8 @@ namespace galnevex.Services.RegistoDiario.Services
                 return Result.FromOk();
             }catch(Exception e)
             {
-                return Result.FromError("");
+                System.Diagnostics.Trace.TraceError(e.ToString());
+                return Result.FromError(e.ToString());
             }
         }
 
@@ -221,7 +222,8 @@ namespace galnevex.Services.RegistoDiario.Services
 
             }catch(Exception e)
             {
-                return Result.FromError("");
+                System.Diagnostics.Trace.TraceError(e.ToString());
+                return Result.FromError(e.ToString());
             }
         }
     }
