@@ -42,6 +42,7 @@ namespace RegistoDiario.Tests
             Assert.EndsWith("Adorou.", aviso);
             Assert.Equal(1, RegistoDiarioConsultaService.Get(id, MatriculaAna, Ana).Value.IdReacao);
             RegistoDiarioConsultaService.SaveReacao(id, 11, 2, null, "ivo", "::1");
+            EsperaPor("SELECT COUNT(*) FROM MensagemDestinatario WHERE IdUtilizador = 7", 2);
             Assert.Equal(1, RegistoDiarioConsultaService.GetRegistosDiariosPublicadosByMes(Turma, Hoje.Month, Hoje.Year, MatriculaAna).Single().IdReacao);
 
             Assert.Equal("Registo diário inválido", RegistoDiarioConsultaService.SaveReacao(999, MatriculaAna, 1, null, "rita", "::1").Message);
