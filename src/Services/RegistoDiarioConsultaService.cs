@@ -166,17 +166,17 @@ namespace galnevex.Services.RegistoDiario.Services
 
             var descritores = RegistoDiarioService.GetDescritores(avaliacoes.First().IdConfiguracao).GroupBy(x => x.Id).ToDictionary(k => k.Key, v => v.First().Tipo);
 
-            var anos = avaliacoes.GroupBy(x => x.Avaliacao);
-            foreach (var ano in anos)
+            var valores = avaliacoes.GroupBy(x => x.Avaliacao);
+            foreach (var valor in valores)
             {
-                var descritoresDoAno = ano.GroupBy(x => x.IdDescritor);
-                foreach (var descritor in descritoresDoAno)
+                var descritoresDoValor = valor.GroupBy(x => x.IdDescritor);
+                foreach (var descritor in descritoresDoValor)
                 {
                     if (!descritores.ContainsKey(descritor.Key) || descritores[descritor.Key] != QTipoDeResposta.TAREGS)
                     {
                         grafico.Series.Add(new GraficoItemConsulta
                         {
-                            Serie = ano.Key,
+                            Serie = valor.Key,
                             Nome = descritor.First().Descritor,
                             Valor = descritor.Count()
                         });

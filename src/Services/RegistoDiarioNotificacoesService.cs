@@ -73,7 +73,7 @@ namespace galnevex.Services.RegistoDiario.Services
 
                 // The sender is the teacher's user account, resolved from IdProfessor, so every
                 // message in the batch has the same sender.
-                var mensagem = new MensagemAlunoAppEmissor(UtilizadoresService.GetIdUtilizador(dados.IdProfessor), "", 0, "");
+                var emissor = new MensagemAlunoAppEmissor(UtilizadoresService.GetIdUtilizador(dados.IdProfessor), "", 0, "");
                 var appItem = AppItem.Academica;
                 var nifEscola = EscolaService.GetNIFEscola(1, appItem);
                 List<MensagemAlunoApp> mensagens = new List<MensagemAlunoApp>();
@@ -90,7 +90,7 @@ namespace galnevex.Services.RegistoDiario.Services
                         continue;
 
                     var destinatario = new MensagemAlunoAppDestinatario(dtoEE.Email, dtoEE.Tipo, dtoEE.Parentesco, true, dtoEE.PK_EncarregadoEducacao, true);
-                    var alunoMensagem = new MensagemAlunoApp(Guid.NewGuid().ToString(), dados.AnoLetivo, idAluno, dados.Titulo, "", dados.Mensagem, default(DateTime), appItem, dados.IdTurma, mensagem, destinatario, false, null, $"{dados.PrefixoIdMensagemAgrupada}{dados.Id}", dados.Id.ToString());
+                    var alunoMensagem = new MensagemAlunoApp(Guid.NewGuid().ToString(), dados.AnoLetivo, idAluno, dados.Titulo, "", dados.Mensagem, default(DateTime), appItem, dados.IdTurma, emissor, destinatario, false, null, $"{dados.PrefixoIdMensagemAgrupada}{dados.Id}", dados.Id.ToString());
 
                     mensagens.Add(alunoMensagem);
 

@@ -36,9 +36,9 @@ namespace galnevex.Services.RegistoDiario.Services
                 ";
                 // The anonymous object's idCartaz property binds @IdCartaz, and FirstOrDefault
                 // yields null when no row matches.
-                var pedidoAnexoEB225 = dbConnection.SqlList<Relatorio.Dados>(sql, new { idCartaz }).FirstOrDefault();
+                var dados = dbConnection.SqlList<Relatorio.Dados>(sql, new { idCartaz }).FirstOrDefault();
 
-                if (pedidoAnexoEB225 == null)
+                if (dados == null)
                 {
                     return null;
                 }
@@ -62,18 +62,18 @@ namespace galnevex.Services.RegistoDiario.Services
 
                     if (resultFicheiro != null)
                     {
-                        pedidoAnexoEB225.Images.Add(resultFicheiro.Value);
+                        dados.Images.Add(resultFicheiro.Value);
                     }
                 }
 
-                if (!string.IsNullOrEmpty(pedidoAnexoEB225.Descricao))
+                if (!string.IsNullOrEmpty(dados.Descricao))
                 {
                     // "\r\n" is replaced before "\n", so no stray "\r" is left: "a\r\nb\nc"
                     // becomes "a<br>b<br>c".
-                    pedidoAnexoEB225.Descricao = pedidoAnexoEB225.Descricao.Replace(Environment.NewLine, "<br>").Replace("\n", "<br>");
+                    dados.Descricao = dados.Descricao.Replace(Environment.NewLine, "<br>").Replace("\n", "<br>");
                 }
 
-                 return new Relatorio(pedidoAnexoEB225).Export(DownloadContentType.PDF);
+                 return new Relatorio(dados).Export(DownloadContentType.PDF);
             }
         }
 

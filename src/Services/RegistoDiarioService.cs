@@ -415,13 +415,13 @@ namespace galnevex.Services.RegistoDiario.Services
             {
                 // The header row and the student rows share this list, with the header first, and
                 // it becomes the sheet's rows.
-                var header = new List<ExcelManager.PrettyXLSX.Cell[]>();
+                var linhas = new List<ExcelManager.PrettyXLSX.Cell[]>();
                 short darkBgColor = 64;
                 var boldCenter = ExcelManager.HorizontalAlignment.Center;
                 var left = ExcelManager.HorizontalAlignment.Left;
                 var measure = 10;
 
-                var ex = new ExcelManager.PrettyXLSX();
+                var excel = new ExcelManager.PrettyXLSX();
                 var headerCells = new List<ExcelManager.PrettyXLSX.Cell>();
                 headerCells.Add(new ExcelManager.PrettyXLSX.Cell("N.º", 1, darkBgColor, boldCenter));
                 headerCells.Add(new ExcelManager.PrettyXLSX.Cell("Nome", 1, darkBgColor, boldCenter));
@@ -436,14 +436,14 @@ namespace galnevex.Services.RegistoDiario.Services
                     }
                 }
 
-                header.Add(headerCells.ToArray());
+                linhas.Add(headerCells.ToArray());
 
                 // A class with no students still produces a workbook containing only the header
                 // row.
                 if(model.Alunos == null || !model.Alunos.Any())
                 {
-                    ex.AddShet(header, "Avaliações", measure, 1);
-                    return ex.AsByteArray();
+                    excel.AddShet(linhas, "Avaliações", measure, 1);
+                    return excel.AsByteArray();
                 }
 
                 foreach (var aluno in model.Alunos)
@@ -463,12 +463,12 @@ namespace galnevex.Services.RegistoDiario.Services
                         cells.Add(new ExcelManager.PrettyXLSX.Cell(aluno.GetAvaliacaoByNomeDescritor(descritor.Nome), 1, darkBgColor, left));
                     }
 
-                    header.Add(cells.ToArray());
+                    linhas.Add(cells.ToArray());
                 }
 
-                ex.AddShet(header, "Avaliações", measure, 1);
+                excel.AddShet(linhas, "Avaliações", measure, 1);
 
-                return ex.AsByteArray();
+                return excel.AsByteArray();
             }
             catch
             {
