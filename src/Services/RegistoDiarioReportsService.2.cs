@@ -29,7 +29,7 @@ namespace galnevex.Services.RegistoDiario.Services
                 if (dados == null)
                     return null;
 
-                var tipoImagem = 1;
+                var tipoImagem = (int)Models.TipoFicheiro.Imagem;
                 var anexosQuery = db.CreateExpression<InovarDal.AlunosOrmModel.RegistoDiarioCartazFicheiros>()
                     .Select(x => x.IdFicheiro)
                     .Where(x => x.IdCartaz == idCartaz && x.Tipo == tipoImagem)

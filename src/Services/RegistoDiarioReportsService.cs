@@ -43,7 +43,7 @@ namespace galnevex.Services.RegistoDiario.Services
                     return null;
                 }
 
-                int tipoImagem = 1;
+                int tipoImagem = (int)Models.TipoFicheiro.Imagem;
 
                 // Only files whose Tipo equals tipoImagem are taken, sorted by Ordem, so the
                 // images appear in the report in stored order.
