@@ -22,8 +22,7 @@ namespace galnevex.Services.RegistoDiario.Helpers
             var lstNomeAno = UtilService.HashNomeAnoEscolar(idsAnos);
             var lstDesignacao = lstNomeAno.Where(x => !string.IsNullOrWhiteSpace(x.Value.Designacao)).Select(x => x.Value.Designacao).OrderBy(designacao => designacao);
 
-            var descricaoAnos = string.Join(", ", lstDesignacao);
-            return descricaoAnos;
+            return string.Join(", ", lstDesignacao);
         }
 
         public static ListStatus<T> GetListStatus<T>(List<T> itemsOld, List<T> itemsNew)

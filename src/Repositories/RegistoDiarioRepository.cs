@@ -200,8 +200,7 @@ namespace galnevex.Services.RegistoDiario.Repositories
                 return 0;
             }
 
-            var registoDiaroDB = GetRegistoDiarioByIdOrNew(idRegistoDiario);
-            return registoDiaroDB.IdTurma;
+            return GetRegistoDiarioByIdOrNew(idRegistoDiario).IdTurma;
         }
 
         /// <summary>

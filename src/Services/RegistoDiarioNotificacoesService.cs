@@ -114,7 +114,7 @@ namespace galnevex.Services.RegistoDiario.Services
         /// </summary>
         public static void TryNotificarEERegistoDiarioPublicado(RegistoDiarioModel registoDiario, string user, string ip)
         {
-            var task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 var respostaAvaliacoes = Repositories.RegistoDiarioRepository.GetAvaliacoesAlunos(registoDiario.Id);
 
@@ -148,7 +148,7 @@ namespace galnevex.Services.RegistoDiario.Services
         /// </summary>
         public static void TryNotificarEECartazPublicado(InovarDal.AlunosOrmModel.RegistoDiarioCartaz cartaz , string user , string ip )
         {
-            var task = Task.Factory.StartNew(() =>
+            Task.Factory.StartNew(() =>
             {
                 var registoDiario = RegistoDiarioService.GetRegistoDiario(cartaz.IdRegistoDiario);
 

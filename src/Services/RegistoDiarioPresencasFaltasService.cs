@@ -133,9 +133,7 @@ namespace galnevex.Services.RegistoDiario.Services
         /// </summary>
         public static Result SaveAvaliacao(AvaliacaoRegistoDiario avaliacaoRegistoDiario, int idRegistoDiario, int idProfessor)
         {
-            var result = new RegistoDiarioService().SaveAvaliacaoRegistoDiario(avaliacaoRegistoDiario, idRegistoDiario, idProfessor);
-
-            return result;
+            return new RegistoDiarioService().SaveAvaliacaoRegistoDiario(avaliacaoRegistoDiario, idRegistoDiario, idProfessor);
         }
 
         public static Result SaveAvaliacaoAluno(AvaliacaoRegistoDiario avaliacaoRegistoDiario, int idRegistoDiario , string user , string ip, string url, int idProfessor)
