@@ -128,7 +128,7 @@ namespace galnevex.Services.RegistoDiario.Services
             {
                 // Students whose year (age-derived, or the enrolment's FK_Ano in Angola) has no
                 // configuration are counted and left out of the grid.
-                if (!configMap.ContainsKey(!isAngola ? aluno.IdAnoAlunoPelaIdade : aluno.FK_Ano))
+                if (!configMap.TryGetValue(!isAngola ? aluno.IdAnoAlunoPelaIdade : aluno.FK_Ano, out var idConfiguracao))
                 {
                     totalAlunosSemConfiguracao++;
                     continue;
@@ -140,7 +140,7 @@ namespace galnevex.Services.RegistoDiario.Services
                     IdAluno = aluno.PK_Aluno,
                     Nome = aluno.NomeAluno,
                     Numero = usaProcesso ? aluno.Processo : aluno.Ordem,
-                    IdConfiguracao = !isAngola ? configMap[aluno.IdAnoAlunoPelaIdade] : configMap[aluno.FK_Ano],
+                    IdConfiguracao = idConfiguracao,
                 };
 
                 // Students whose enrolment situation is not one of the "enrolled" situations get
